@@ -70,7 +70,7 @@ namespace CyvaNia.AutoFood
             {
                 // Any lookup failure removes the patches already applied and drops the engine, so
                 // Update does nothing and no hooks stay partly installed.
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(PluginGuid);
                 FoodPatches.Reset();
                 _engine = null;
                 Logger.LogError("Auto Food could not start: incompatible Valheim API. " + exception);
@@ -100,7 +100,7 @@ namespace CyvaNia.AutoFood
         private void OnDestroy()
         {
             // Null-conditional because startup may have failed before the engine existed.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
             FoodPatches.Reset();
             _engine?.Reset();
         }

@@ -35,6 +35,21 @@ namespace CyvaNia.AutoFood
         internal float Duration;
     }
 
+    internal enum ConsumeResult { Eaten, Missing, Blocked }
+
+    /// <summary>
+    /// What the engine needs of the game; FoodApi reaches it by reflection.
+    /// </summary>
+    internal interface IFoodApi
+    {
+        object LocalPlayer { get; }
+        bool IsAlive(object player);
+        float Remaining(object token);
+        bool IsPurging(object player);
+        List<FoodState> Foods(object player);
+        ConsumeResult ConsumeSame(object player, FoodKind kind);
+    }
+
     // Chaque Meal possède ses propres identifiants/duration/essais.
     internal sealed class FoodEngine
     {
