@@ -71,7 +71,7 @@ public class Player
     public bool IsDead() { return _dead; }
     public bool InAttack() { return m_attacking; }
 
-    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    public bool CanEat(ItemDrop.ItemData item, bool quiet)
     {
         Food same = _foods.Find(food => food.m_item.m_shared.m_name == item.m_shared.m_name);
         if (same != null) return IsLow(same);
@@ -81,7 +81,7 @@ public class Player
     // The hooked methods are never inlined, so that a caller compiled before the patches still
     // runs through them.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel)
+    public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool automatic)
     {
         if (!CanEat(item, false)) return false;
         Food food = _foods.Find(active => active.m_item.m_shared.m_name == item.m_shared.m_name);
