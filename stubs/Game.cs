@@ -73,7 +73,7 @@ public class Player
 
     public bool CanEat(ItemDrop.ItemData item, bool quiet)
     {
-        Food same = _foods.Find(food => food.m_item.m_shared.m_name == item.m_shared.m_name);
+        Food same = Active(item);
         if (same != null) return IsLow(same);
         return _foods.Count < MaxFoods || _foods.Exists(IsLow);
     }
@@ -84,10 +84,10 @@ public class Player
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool automatic)
     {
         if (!CanEat(item, false)) return false;
-        Food food = _foods.Find(active => active.m_item.m_shared.m_name == item.m_shared.m_name);
-        if (food == null && _foods.Count >= MaxFoods) _foods.Remove(_foods.Find(IsLow));
+        Food food = Active(item);
         if (food == null)
         {
+            if (_foods.Count >= MaxFoods) _foods.Remove(_foods.Find(IsLow));
             food = new Food { m_item = item };
             _foods.Add(food);
         }
@@ -108,6 +108,11 @@ public class Player
     {
         _dead = true;
         _foods.Clear();
+    }
+
+    private Food Active(ItemDrop.ItemData item)
+    {
+        return _foods.Find(food => food.m_item.m_shared.m_name == item.m_shared.m_name);
     }
 
     private static bool IsLow(Food food)
