@@ -62,7 +62,7 @@ namespace CyvaNia.AutoFood
                 _engine = new FoodEngine(api, () => UnityEngine.Time.time,
                     () => _lead.Value, () => _enabled.Value, () => _retry.Value);
                 FoodPatches.Install(_harmony, player, _engine, Report);
-                Logger.LogInfo("Auto Food 1.0.3 by CyvaNia " +
+                Logger.LogInfo("Auto Food " + PluginVersion + " by CyvaNia " +
                     "active. Remembers each food, renews before expiry, confirms effects and " +
                     "processes meals one at a time. Client-side installation.");
             }
