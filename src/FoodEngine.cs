@@ -132,7 +132,7 @@ namespace CyvaNia.AutoFood
                     (_confirmation == null || !ReferenceEquals(_confirmation.Meal, vanished)))
                     _meals.Remove(vanished.Id);  // annulation propre avant expiration
             }
-            _capacity = System.Math.Max(_capacity, active.Count);
+            _capacity = Math.Max(_capacity, active.Count);
 
             foreach (FoodState food in active)
             {
