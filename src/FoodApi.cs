@@ -121,15 +121,15 @@ namespace CyvaNia.AutoFood
             List<FoodState> result = new List<FoodState>();
             IEnumerable foods = _foods.Invoke(player, null) as IEnumerable;
             if (foods == null) return result;
-            foreach (object list in foods)
+            foreach (object food in foods)
             {
-                if (list == null) continue;
-                object item = _foodItem.GetValue(list);
+                if (food == null) continue;
+                object item = _foodItem.GetValue(food);
                 FoodKind kind = Kind(item);
                 if (kind == null) continue;
                 object shared = _shared.GetValue(item);
                 float duration = _duration == null || shared == null ? 0f : (float)_duration.GetValue(shared);
-                result.Add(new FoodState { Token = list, Kind = kind, Duration = duration });
+                result.Add(new FoodState { Token = food, Kind = kind, Duration = duration });
             }
             return result;
         }
