@@ -219,8 +219,8 @@ namespace CyvaNia.AutoFood
             foreach (FoodState old in before)
                 if (Find(active, old.Kind) == null)
                 {
-                    Meal manual = FindMeal(old.Kind);
-                    if (manual != null) _meals.Remove(manual.Id);
+                    Meal replaced = FindMeal(old.Kind);
+                    if (replaced != null) _meals.Remove(replaced.Id);
                 }
             Observe(player);
         }
