@@ -203,7 +203,7 @@ namespace CyvaNia.AutoFood
             return result;
         }
 
-        private static MethodInfo Method(Type type, string name, Type[] parameters, Type expected = null)
+        internal static MethodInfo Method(Type type, string name, Type[] parameters, Type expected = null)
         {
             MethodInfo result = type.GetMethod(name, All, null, parameters, null);
             if (result == null || (expected != null && result.ReturnType != expected))

@@ -11,7 +11,6 @@ namespace CyvaNia.AutoFood
     /// </summary>
     internal static class FoodPatches
     {
-        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         private static FoodEngine _engine;
         private static Action<Exception> _report;
 
@@ -34,9 +33,7 @@ namespace CyvaNia.AutoFood
 
         private static void Patch(Harmony harmony, Type type, string name, Type[] parameters, string prefix, string postfix)
         {
-            MethodInfo original = type.GetMethod(name, All, null, parameters, null);
-            if (original == null) throw new MissingMethodException(type.FullName, name);
-            harmony.Patch(original, Hook(prefix), Hook(postfix));
+            harmony.Patch(FoodApi.Method(type, name, parameters), Hook(prefix), Hook(postfix));
         }
 
         private static HarmonyMethod Hook(string name)
